@@ -1,4 +1,5 @@
 using Abp;
+using Abp.Dependency;
 using Castle.MicroKernel.Registration;
 using Microsoft.Extensions.Configuration;
 using System.Collections.Generic;
@@ -13,7 +14,7 @@ namespace Saas.Caih.Oss.Tests
         public static AbpBootstrapper Start(IDictionary<string, string> settings)
         {
             var configuration = new ConfigurationBuilder().AddInMemoryCollection(settings).Build();
-            var bootstrapper = AbpBootstrapper.Create<SaasCaihOssModule>();
+            var bootstrapper = AbpBootstrapper.Create<SaasCaihOssModule>(options => options.IocManager = new IocManager());
             bootstrapper.IocManager.IocContainer.Register(Component.For<IConfiguration>().Instance(configuration));
             bootstrapper.Initialize();
             return bootstrapper;
