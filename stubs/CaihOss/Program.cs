@@ -13,13 +13,13 @@ app.MapPost("/", async (HttpContext context) =>
 {
     var form = await context.Request.ReadFormAsync();
     var file = form.Files["file"];
-    if (file is null || string.IsNullOrEmpty(form["key"]))
-    {
-        return Error(400, "InvalidArgument", "The form needs a key and a file.");
-    }
     if (Denied(context, form["Authorization"].ToString()) is { } denied)
     {
         return denied;
+    }
+    if (file is null || string.IsNullOrEmpty(form["key"]))
+    {
+        return Error(400, "InvalidArgument", "The form needs a key and a file.");
     }
     using var bytes = new MemoryStream();
     await file.CopyToAsync(bytes);
