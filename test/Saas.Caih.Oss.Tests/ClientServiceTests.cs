@@ -82,8 +82,9 @@ namespace Saas.Caih.Oss.Tests
         {
             using var bootstrapper = _standIn.Boot();
             using var proxied = _standIn.Boot(Proxy);
-            await Upload(Client(bootstrapper), "docs/d.txt", Client(bootstrapper).AuthorizationSignature(DateTime.Now.AddMinutes(15)));
-            var direct = new Uri(Client(bootstrapper).GetObjectPresignedUri("docs/d.txt", DateTime.Now.AddMinutes(15)));
+            var oss = Client(bootstrapper);
+            await Upload(oss, "docs/d.txt", oss.AuthorizationSignature(DateTime.Now.AddMinutes(15)));
+            var direct = new Uri(oss.GetObjectPresignedUri("docs/d.txt", DateTime.Now.AddMinutes(15)));
             var viaProxy = new Uri(Client(proxied).GetObjectPresignedUri("docs/d.txt", DateTime.Now.AddMinutes(15)));
             Assert.Equal((_host, Proxy), (direct.Authority, viaProxy.Authority));
             using var http = new HttpClient();
@@ -96,12 +97,13 @@ namespace Saas.Caih.Oss.Tests
         {
             using var bootstrapper = _standIn.Boot();
             using var proxied = _standIn.Boot(Proxy);
+            var oss = Client(bootstrapper);
             var expire = DateTime.Now.AddMinutes(15);
-            var policy = Client(bootstrapper).PostFilePolicy("docs/e.txt", expire, 1);
+            var policy = oss.PostFilePolicy("docs/e.txt", expire, 1);
             Assert.Equal((_host, "docs/e.txt", expire), (policy.Host, policy.Key, policy.Expire));
             Assert.Equal(Proxy, Client(proxied).PostFilePolicy("docs/e.txt", expire, 1).Host);
-            await Upload(Client(bootstrapper), policy.Key, $"{policy.OSSAccessKeyId}:{policy.Signature}");
-            Assert.Equal(Bytes, await Download(Client(bootstrapper), "docs/e.txt", expire));
+            await Upload(oss, policy.Key, $"{policy.OSSAccessKeyId}:{policy.Signature}");
+            Assert.Equal(Bytes, await Download(oss, "docs/e.txt", expire));
         }
     }
 }
