@@ -46,7 +46,7 @@ namespace Saas.Caih.Oss.Services
         /// <returns></returns>
         public virtual async Task<Stream> GetObjectAsync(string key, string authorization)
         {
-           var url = $"http://{ossOptions.Host}/{key}?Authorization={authorization}";
+           var url = $"http://{ossOptions.Host}/{key}?Authorization={Uri.EscapeDataString(authorization)}";
             try
             {
                 var response = await _httpClient.GetAsync(url);
@@ -182,7 +182,7 @@ namespace Saas.Caih.Oss.Services
         public string GetObjectPresignedUri(string ossKey, DateTime expireDate)
         {
             var auth = AuthorizationSignature(expireDate);
-            return $"https://{Host}/{ossKey}?Authorization={auth}";
+            return $"https://{Host}/{ossKey}?Authorization={Uri.EscapeDataString(auth)}";
         }
 
         public string AuthorizationSignature(DateTime expireDate) {
@@ -226,11 +226,11 @@ namespace Saas.Caih.Oss.Services
             {
                 if (UseProxy)
                 {
-                    ossKey = WebUtility.UrlEncode(ossKey);
+                    ossKey = Uri.EscapeDataString(ossKey);
                 }
                 var authorization = AuthorizationSignature(DateTime.Now.AddMinutes(15));
-                string url = $"http://{ossOptions.Host}/{ossKey}?Authorization={authorization}";
-                await client.DeleteAsync(url);
+                string url = $"http://{ossOptions.Host}/{ossKey}?Authorization={Uri.EscapeDataString(authorization)}";
+                (await client.DeleteAsync(url)).EnsureSuccessStatusCode();
             }
         }
     }

@@ -42,12 +42,10 @@ string Key(HttpContext context)
     return Uri.UnescapeDataString(query < 0 ? target[1..] : target[1..query]);
 }
 
-// Authorization from the raw query string: the client doesn't escape its Base64, so a '+' must not become a space.
+// Authorization from the query string, decoded as a form value: an unescaped '+' of the Base64 becomes a space.
 string Authorization(HttpContext context)
 {
-    var parameter = context.Request.QueryString.Value?.TrimStart('?').Split('&')
-        .FirstOrDefault(p => p.StartsWith("Authorization="));
-    return Uri.UnescapeDataString(parameter?["Authorization=".Length..] ?? "");
+    return context.Request.Query["Authorization"].ToString();
 }
 
 // Checks the bucket (the first label of the Host) and "AccessKeyId:Signature", the signature being the expiry in Unix

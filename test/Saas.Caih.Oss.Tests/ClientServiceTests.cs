@@ -33,6 +33,19 @@ namespace Saas.Caih.Oss.Tests
             return oss.PostObjectAsync(new PostObjectDto { Key = key, Authorization = authorization, Content_Disposition = "a.txt", x_oss_meta_tenant = "1", fileStream = new MemoryStream(Bytes) });
         }
 
+        /// <summary>
+        /// 15 分钟后、签名含 '+' 的过期时间
+        /// </summary>
+        private static DateTime PlusSigned(CaihOssClientService oss)
+        {
+            var expire = DateTime.Now.AddMinutes(15);
+            while (!oss.Signature(expire).Contains('+'))
+            {
+                expire = expire.AddMilliseconds(1);
+            }
+            return expire;
+        }
+
         private static async Task<byte[]> Download(CaihOssClientService oss, string key, DateTime expire)
         {
             using var stream = await oss.GetObjectAsync(key, oss.AuthorizationSignature(expire));
@@ -47,7 +60,7 @@ namespace Saas.Caih.Oss.Tests
             using var bootstrapper = _standIn.Boot();
             var oss = Client(bootstrapper);
             await Upload(oss, "docs/a.txt", oss.AuthorizationSignature(DateTime.Now.AddMinutes(15)));
-            Assert.Equal(Bytes, await Download(oss, "docs/a.txt", DateTime.Now.AddMinutes(15)));
+            Assert.Equal(Bytes, await Download(oss, "docs/a.txt", PlusSigned(oss)));
         }
 
         [Fact]
@@ -71,9 +84,9 @@ namespace Saas.Caih.Oss.Tests
         {
             using var bootstrapper = _standIn.Boot(proxyEndpoint);
             var oss = Client(bootstrapper);
-            await Upload(oss, "docs/deleted/c.txt", oss.AuthorizationSignature(DateTime.Now.AddMinutes(15)));
-            await oss.DeleteObjectAsync("docs/deleted/c.txt");
-            var gone = await Assert.ThrowsAsync<Exception>(() => Download(oss, "docs/deleted/c.txt", DateTime.Now.AddMinutes(15)));
+            await Upload(oss, "docs/deleted/c d.txt", oss.AuthorizationSignature(DateTime.Now.AddMinutes(15)));
+            await oss.DeleteObjectAsync("docs/deleted/c d.txt");
+            var gone = await Assert.ThrowsAsync<Exception>(() => Download(oss, "docs/deleted/c d.txt", DateTime.Now.AddMinutes(15)));
             Assert.Contains("The specified key does not exist.", gone.Message);
         }
 
@@ -84,8 +97,9 @@ namespace Saas.Caih.Oss.Tests
             using var proxied = _standIn.Boot(Proxy);
             var oss = Client(bootstrapper);
             await Upload(oss, "docs/d.txt", oss.AuthorizationSignature(DateTime.Now.AddMinutes(15)));
-            var direct = new Uri(oss.GetObjectPresignedUri("docs/d.txt", DateTime.Now.AddMinutes(15)));
-            var viaProxy = new Uri(Client(proxied).GetObjectPresignedUri("docs/d.txt", DateTime.Now.AddMinutes(15)));
+            var expire = PlusSigned(oss);
+            var direct = new Uri(oss.GetObjectPresignedUri("docs/d.txt", expire));
+            var viaProxy = new Uri(Client(proxied).GetObjectPresignedUri("docs/d.txt", expire));
             Assert.Equal((_host, Proxy), (direct.Authority, viaProxy.Authority));
             using var http = new HttpClient();
             Assert.Equal(Bytes, await http.GetByteArrayAsync($"http://{_host}{direct.PathAndQuery}"));
