@@ -186,9 +186,7 @@ namespace Saas.Caih.Oss.Services
         }
 
         public string AuthorizationSignature(DateTime expireDate) {
-            var sex = Signature(expireDate);
-            var auth = ossOptions.AccessKeyId + ":" + sex;
-            return  auth;
+            return ossOptions.AccessKeyId + ":" + Signature(expireDate);
         }
 
         /// <summary>
