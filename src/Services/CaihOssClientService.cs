@@ -3,7 +3,6 @@ using Saas.Aliyun.Oss.Dtos;
 using Saas.Caih.Oss.Share;
 using System;
 using System.IO;
-using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
