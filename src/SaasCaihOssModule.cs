@@ -26,7 +26,6 @@ namespace Saas.Caih.Oss
             ossOptions.Endpoint = _appConfiguration[$"{SaasCaihOssOptions.OssEndpoint}".Replace(".", ":")] ?? ossOptions.Endpoint;
             ossOptions.BucketName = _appConfiguration[$"{SaasCaihOssOptions.OssBucketName}".Replace(".", ":")] ?? ossOptions.BucketName;
             ossOptions.CallbackServer = _appConfiguration[$"{SaasCaihOssOptions.OssCallbackServer}".Replace(".", ":")] ?? ossOptions.CallbackServer;
-            ossOptions.CallbackServer = _appConfiguration[$"{SaasCaihOssOptions.OssCallbackServer}".Replace(".", ":")] ?? ossOptions.CallbackServer;
             ossOptions.ProxyEndpoint = _appConfiguration[$"{SaasCaihOssOptions.OssProxyEndpoint}".Replace(".", ":")] ?? ossOptions.ProxyEndpoint;
         }
     }
