@@ -21,12 +21,12 @@ namespace Saas.Caih.Oss
         public override void PostInitialize()
         {
             var ossOptions = IocManager.Resolve<SaasCaihOssOptions>();
-            ossOptions.AccessKeyId = _appConfiguration[$"{SaasCaihOssOptions.OssAccessKeyId}".Replace(".", ":")] ?? ossOptions.AccessKeyId;
-            ossOptions.AccessKeySecret = _appConfiguration[$"{SaasCaihOssOptions.OssAccessKeySecret}".Replace(".", ":")] ?? ossOptions.AccessKeySecret;
-            ossOptions.Endpoint = _appConfiguration[$"{SaasCaihOssOptions.OssEndpoint}".Replace(".", ":")] ?? ossOptions.Endpoint;
-            ossOptions.BucketName = _appConfiguration[$"{SaasCaihOssOptions.OssBucketName}".Replace(".", ":")] ?? ossOptions.BucketName;
-            ossOptions.CallbackServer = _appConfiguration[$"{SaasCaihOssOptions.OssCallbackServer}".Replace(".", ":")] ?? ossOptions.CallbackServer;
-            ossOptions.ProxyEndpoint = _appConfiguration[$"{SaasCaihOssOptions.OssProxyEndpoint}".Replace(".", ":")] ?? ossOptions.ProxyEndpoint;
+            ossOptions.AccessKeyId = _appConfiguration[SaasCaihOssOptions.OssAccessKeyId.Replace(".", ":")] ?? ossOptions.AccessKeyId;
+            ossOptions.AccessKeySecret = _appConfiguration[SaasCaihOssOptions.OssAccessKeySecret.Replace(".", ":")] ?? ossOptions.AccessKeySecret;
+            ossOptions.Endpoint = _appConfiguration[SaasCaihOssOptions.OssEndpoint.Replace(".", ":")] ?? ossOptions.Endpoint;
+            ossOptions.BucketName = _appConfiguration[SaasCaihOssOptions.OssBucketName.Replace(".", ":")] ?? ossOptions.BucketName;
+            ossOptions.CallbackServer = _appConfiguration[SaasCaihOssOptions.OssCallbackServer.Replace(".", ":")] ?? ossOptions.CallbackServer;
+            ossOptions.ProxyEndpoint = _appConfiguration[SaasCaihOssOptions.OssProxyEndpoint.Replace(".", ":")] ?? ossOptions.ProxyEndpoint;
         }
     }
 }
