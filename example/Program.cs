@@ -1,4 +1,4 @@
-// Example host: does an ABP host's part for SaasCaihOssModule, then runs one of the client's jobs from its arguments.
+// Example host: does an ABP host's part for SaasCaihOssModule, then runs one of the client's operations from its arguments.
 using Abp;
 using Castle.MicroKernel.Registration;
 using Microsoft.Extensions.Configuration;
